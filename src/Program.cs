@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Agent4.Api;
+using Agent4.Api.Teaching;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -41,16 +42,22 @@ builder.Services.AddSingleton<TeachingIntroductionBuilder>();
 builder.Services.AddSingleton<FeatureGrader>();
 builder.Services.AddSingleton<SolidWorksExtractor>();
 builder.Services.AddSingleton<SolidWorksConnectionService>();
-builder.Services.AddMechanicalDiagnostics();
-builder.Services.AddDwgDraft();
-builder.Services.AddDrawingAssemblyDiagnostics();
+// joins with the mechanical diagnostics part
+// builder.Services.AddMechanicalDiagnostics();
+// joins with the DWG draft part
+// builder.Services.AddDwgDraft();
+// joins with the drawing diagnostics part
+// builder.Services.AddDrawingAssemblyDiagnostics();
 
 var app = builder.Build();
 
 app.UseCors();
-app.MapMechanicalDiagnosticApi();
-app.MapDwgDraftApi();
-app.MapDrawingAssemblyDiagnosticApi();
+// joins with the mechanical diagnostics part
+// app.MapMechanicalDiagnosticApi();
+// joins with the DWG draft part
+// app.MapDwgDraftApi();
+// joins with the drawing diagnostics part
+// app.MapDrawingAssemblyDiagnosticApi();
 
 app.MapGet("/health", (KnowledgeRepository knowledge, AppPaths paths) => new
 {

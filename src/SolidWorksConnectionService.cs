@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Agent4.Api.Runtime.Diagnostics;
 
 internal sealed class SolidWorksConnectionService
 {

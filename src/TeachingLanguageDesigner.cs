@@ -243,7 +243,7 @@ internal sealed class TeachingLanguageDesigner
         return values.TryGetValue(key, out var value) && TryGetNumber(value, out number);
     }
 
-    private static bool TryGetNumber(object? value, out double number)
+    internal static bool TryGetNumber(object? value, out double number)
     {
         number = 0;
         // Guards the decimal-to-double conversion and parsing so a bad value reports failure
@@ -282,7 +282,7 @@ internal sealed class TeachingLanguageDesigner
         }
     }
 
-    private static Dictionary<string, object?> CoreParameters(SkillStep step)
+    internal static Dictionary<string, object?> CoreParameters(SkillStep step)
     {
         // Only these skills expose key parameters; each list must use the same argument keys that
         // ParameterLabel names.

@@ -1,0 +1,69 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+/// <summary>
+/// Reads a part's feature tree as modeling steps through the PartFeatureAudit tool, which runs out
+/// of process because it drives SolidWorks.
+/// </summary>
+internal sealed class SolidWorksExtractor
+{
+    private readonly AppPaths _paths;
+
+    public SolidWorksExtractor(AppPaths paths)
+    {
+        _paths = paths;
+    }
+
+    public Task<List<SkillStep>> AuditActivePartAsync() => RunAuditAsync("--active-part");
+
+    public Task<List<SkillStep>> AuditPartAsync(string partPath)
+    {
+        if (string.IsNullOrWhiteSpace(partPath))
+        {
+            throw new ArgumentException("part_path is required.", nameof(partPath));
+        }
+        var full = Path.GetFullPath(partPath.Trim().Trim('"'));
+        if (!File.Exists(full))
+        {
+            throw new FileNotFoundException("part file not found: " + full);
+        }
+        return RunAuditAsync("--part-path", full);
+    }
+
+    private async Task<List<SkillStep>> RunAuditAsync(params string[] source)
+    {
+        var projectPath = _paths.PartFeatureAuditProject;
+        if (!File.Exists(projectPath))
+        {
+            throw new FileNotFoundException("tool project not found: " + projectPath);
+        }
+        var outputPath = Path.Combine(_paths.RuntimeDir, "part-feature-audit", Guid.NewGuid().ToString("N") + ".json");
+        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+
+        var startInfo = new ProcessStartInfo
+        {
+            FileName = "dotnet",
+            WorkingDirectory = _paths.Agent4Root,
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        foreach (var arg in new[] { "run", "--project", projectPath, "-c", "Release", "--" }.Concat(source).Concat(new[] { "--output", outputPath }))
+        {
+            startInfo.ArgumentList.Add(arg);
+        }
+
+        using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Failed to start tool: " + projectPath);
+        var stdoutTask = process.StandardOutput.ReadToEndAsync();
+        var stderrTask = process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        if (process.ExitCode != 0)
+        {
+            throw new InvalidOperationException(
+                $"PartFeatureAudit failed. exit={process.ExitCode}\n{await stdoutTask}\n{await stderrTask}");
+        }
+
+        using var doc = JsonDocument.Parse(await File.ReadAllTextAsync(outputPath));
+        return SkillFlow.NormalizeSteps(doc.RootElement);
+    }
+}
