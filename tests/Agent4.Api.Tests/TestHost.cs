@@ -36,6 +36,8 @@ internal static class TestHost
     private static async Task<JsonElement> ReadAsync(HttpResponseMessage response)
     {
         var text = await response.Content.ReadAsStringAsync();
-        return string.IsNullOrWhiteSpace(text) ? default : JsonDocument.Parse(text).RootElement.Clone();
+        return response.Content.Headers.ContentType?.MediaType?.Contains("json") == true
+            ? JsonDocument.Parse(text).RootElement.Clone()
+            : default;
     }
 }
