@@ -155,7 +155,8 @@ internal sealed partial class MechanicalDiagnosticService
         // Empty parts are dropped before joining, so missing fields leave no double spaces. The
         // result is passed through CleanKnowledgeText before matching.
         return CleanKnowledgeText(string.Join(" ",
-        [
+        new[]
+        {
             unit.RetrievalSentence,
             unit.PrimaryView,
             unit.PatternType,
@@ -166,7 +167,7 @@ internal sealed partial class MechanicalDiagnosticService
             string.Join(" ", unit.InspectionCardRefs),
             unit.InferredAttributesText,
             unit.NormalizedMeasurementsText
-        ]
+        }
         .Where(value => !string.IsNullOrWhiteSpace(value))));
     }
 
@@ -536,14 +537,15 @@ internal sealed partial class MechanicalDiagnosticService
     {
         // Empty fields are skipped. Unlike BuildUnitIntentText, the joined text is not cleaned.
         return string.Join(" ",
-        [
+        new[]
+        {
             ReadString(element, "pattern_type"),
             ReadString(element, "primary_view"),
             ReadString(element, "reason"),
             string.Join(" ", ReadStringArray(element, "roles")),
             string.Join(" ", ReadStringArray(element, "components")),
             string.Join(" ", ReadStringArray(element, "missing_facts"))
-        ]
+        }
         .Where(value => !string.IsNullOrWhiteSpace(value)));
     }
 

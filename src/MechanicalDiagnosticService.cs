@@ -5,9 +5,9 @@ using System.Text.RegularExpressions;
 
 internal sealed partial class MechanicalDiagnosticService
 {
-    private async Task<MechanicalAiDiagnosisResult> RunAiDiagnosisAsync(
+    public async Task<MechanicalAiDiagnosisResult> RunAiDiagnosisAsync(
         MechanicalAiDiagnosisRequest request,
-        MechanicalDiagnosisJobStatus? job)
+        MechanicalDiagnosisJobStatus? job = null)
     {
         UpdateJob(job, null, "extract_brep", "正在连接 SolidWorks，准备提取装配体 B-rep。");
         var bridgeRequest = new MechanicalBridgeRequest
@@ -30,6 +30,17 @@ internal sealed partial class MechanicalDiagnosticService
             job.Bridge = bridge;
         }
 
+        return await DiagnoseSemanticGraphAsync(request, bridge, job);
+    }
+
+    /// <summary>
+    /// The steps of /diagnose from the semantic graph on, over the bridge's output folder.
+    /// </summary>
+    private async Task<MechanicalAiDiagnosisResult> DiagnoseSemanticGraphAsync(
+        MechanicalAiDiagnosisRequest request,
+        MechanicalDiagnosticRunResult bridge,
+        MechanicalDiagnosisJobStatus? job)
+    {
         var graphPath = Path.Combine(bridge.OutputDir, "mechanical_semantic_graph.json");
         if (!File.Exists(graphPath))
         {
@@ -119,6 +130,17 @@ internal sealed partial class MechanicalDiagnosticService
                         .ToList();
                     UpdateJob(job, null, "ai_final_judgement", $"已完成 {completed}/{total} 个局部单元的 AI 判定。");
                 });
+        return BuildDiagnosisResult(bridge, graphPath, retrievalPath, retrieval, allRetrievedIssues, finalJudgement);
+    }
+
+    private static MechanicalAiDiagnosisResult BuildDiagnosisResult(
+        MechanicalDiagnosticRunResult bridge,
+        string graphPath,
+        string retrievalPath,
+        MechanicalKnowledgeRetrievalResult retrieval,
+        List<MechanicalRetrievedIssue> allRetrievedIssues,
+        MechanicalFinalJudgeResult finalJudgement)
+    {
         // Falls back to the status message when no final report file exists.
         var finalReportMarkdown = File.Exists(finalJudgement.FinalReportPath)
             ? File.ReadAllText(finalJudgement.FinalReportPath)
@@ -569,7 +591,7 @@ internal sealed partial class MechanicalDiagnosticService
                 {
                     var mapped = MapExtractionStageToDiagnosticPhase(stage);
                     var suffix = FormatProgressDetail(stage, stageMessage);
-                    UpdateJob(job, null, mapped.Phase, string.IsNullOrWhiteSpace(suffix) ? mapped.Message : mapped.Message + " " + suffix);
+                    UpdateJob(job, null, mapped.Phase, string.IsNullOrWhiteSpace(suffix) ? mapped.Detail : mapped.Detail + " " + suffix);
                 }
             }
             catch

@@ -42,8 +42,7 @@ builder.Services.AddSingleton<TeachingIntroductionBuilder>();
 builder.Services.AddSingleton<FeatureGrader>();
 builder.Services.AddSingleton<SolidWorksExtractor>();
 builder.Services.AddSingleton<SolidWorksConnectionService>();
-// joins with the mechanical diagnostics part
-// builder.Services.AddMechanicalDiagnostics();
+builder.Services.AddMechanicalDiagnostics();
 // joins with the DWG draft part
 // builder.Services.AddDwgDraft();
 // joins with the drawing diagnostics part
@@ -52,8 +51,7 @@ builder.Services.AddSingleton<SolidWorksConnectionService>();
 var app = builder.Build();
 
 app.UseCors();
-// joins with the mechanical diagnostics part
-// app.MapMechanicalDiagnosticApi();
+app.MapMechanicalDiagnosticApi();
 // joins with the DWG draft part
 // app.MapDwgDraftApi();
 // joins with the drawing diagnostics part

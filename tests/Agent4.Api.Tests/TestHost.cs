@@ -1,17 +1,25 @@
+using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// One in-process instance of the program for all tests; the tool stand-ins it runs share build
-/// folders, so the tests run one at a time.
+/// One in-process instance of the program for all tests, pointed at the AI stand-in, which runs
+/// as its own process on loopback; the tool stand-ins share build folders, so the tests run one
+/// at a time.
 /// </summary>
 internal static class TestHost
 {
-    public static readonly WebApplicationFactory<Program> Factory = new();
+    public static readonly string Root = new AppPaths().Agent4Root;
+
+    public static readonly WebApplicationFactory<Program> Factory = CreateFactory(StartAiStandIn());
 
     public static HttpClient Client { get; } = Factory.CreateClient();
 
@@ -19,7 +27,9 @@ internal static class TestHost
 
     public static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);
 
-    public static string RuntimeDir => Service<AppPaths>().RuntimeDir;
+    public static string Sample(string name) => Path.Combine(Root, "stubs", "samples", name);
+
+    public static string RuntimeDir => Path.Combine(Root, "runtime");
 
     public static async Task<(int Status, JsonElement Body)> GetAsync(string url)
     {
@@ -39,5 +49,43 @@ internal static class TestHost
         return response.Content.Headers.ContentType?.MediaType?.Contains("json") == true
             ? JsonDocument.Parse(text).RootElement.Clone()
             : default;
+    }
+
+    // The settings are captured here, not read from this class, whose initializer runs while the
+    // program starts on another thread.
+    private static WebApplicationFactory<Program> CreateFactory(string aiBaseUrl) =>
+        new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
+            builder.ConfigureAppConfiguration((_, configuration) => configuration.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["OPENAI_BASE_URL"] = aiBaseUrl,
+                ["OPENAI_API_KEY"] = "test-key"
+            })));
+
+    private static string StartAiStandIn()
+    {
+        var dll = Directory.EnumerateFiles(Path.Combine(Root, "stubs", "OpenAiStandIn", "bin"), "OpenAiStandIn.dll", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc)
+            .First();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var url = $"http://127.0.0.1:{port}";
+        var process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--urls", url }, UseShellExecute = false, RedirectStandardOutput = true })!;
+        process.BeginOutputReadLine();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill(entireProcessTree: true);
+        for (var attempt = 0; attempt < 100; attempt++)
+        {
+            try
+            {
+                using var client = new TcpClient("127.0.0.1", port);
+                return url;
+            }
+            catch (SocketException)
+            {
+                Thread.Sleep(200);
+            }
+        }
+        throw new InvalidOperationException("the AI stand-in did not start on " + url);
     }
 }

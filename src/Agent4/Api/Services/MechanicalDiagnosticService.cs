@@ -1,8 +1,6 @@
 using System.Text;
 using System.Text.Json;
 
-namespace Agent4.Api.Services;
-
 internal sealed partial class MechanicalDiagnosticService
 {
     /// <summary>

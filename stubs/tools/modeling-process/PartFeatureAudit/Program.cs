@@ -5,13 +5,15 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-var options = ReadOptions(args);
-if (!options.TryGetValue("--output", out var output))
+var options = ToolArgs.Parse(args);
+var output = options.Get("--output");
+if (output is "" or "true")
 {
     Console.Error.WriteLine("usage: PartFeatureAudit (--part-path <file.SLDPRT> | --active-part) --output <steps.json>");
     return 2;
 }
-if (!options.TryGetValue("--part-path", out var partPath))
+var partPath = options.Get("--part-path");
+if (partPath is "" or "true")
 {
     Console.Error.WriteLine("SolidWorks is not running on this machine: there is no active part to audit.");
     return 3;
@@ -48,19 +50,6 @@ File.WriteAllText(output, new JsonObject
 }.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
 Console.WriteLine($"audited {steps.Count} steps from {partPath}");
 return 0;
-
-static Dictionary<string, string> ReadOptions(string[] args)
-{
-    var options = new Dictionary<string, string>();
-    for (var i = 0; i < args.Length; i++)
-    {
-        if (args[i].StartsWith("--"))
-        {
-            options[args[i]] = i + 1 < args.Length && !args[i + 1].StartsWith("--") ? args[++i] : "true";
-        }
-    }
-    return options;
-}
 
 static JsonObject Step(string skill, string name, string sourceFeature, JsonObject arguments) => new()
 {
