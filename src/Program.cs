@@ -43,8 +43,7 @@ builder.Services.AddSingleton<FeatureGrader>();
 builder.Services.AddSingleton<SolidWorksExtractor>();
 builder.Services.AddSingleton<SolidWorksConnectionService>();
 builder.Services.AddMechanicalDiagnostics();
-// joins with the DWG draft part
-// builder.Services.AddDwgDraft();
+builder.Services.AddDwgDraft();
 // joins with the drawing diagnostics part
 // builder.Services.AddDrawingAssemblyDiagnostics();
 
@@ -52,8 +51,7 @@ var app = builder.Build();
 
 app.UseCors();
 app.MapMechanicalDiagnosticApi();
-// joins with the DWG draft part
-// app.MapDwgDraftApi();
+app.MapDwgDraftApi();
 // joins with the drawing diagnostics part
 // app.MapDrawingAssemblyDiagnosticApi();
 
