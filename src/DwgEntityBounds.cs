@@ -1,3 +1,5 @@
+global using DrawingViewBounds = DwgEntityBounds;
+using System.Globalization;
 using System.Text.Json.Nodes;
 
 /// <summary>
@@ -37,6 +39,9 @@ internal readonly record struct DwgEntityBounds
 
     public bool Intersects(DwgEntityBounds other) =>
         IsValid && other.IsValid && MinX <= other.MaxX && other.MinX <= MaxX && MinY <= other.MaxY && other.MinY <= MaxY;
+
+    /// <summary>"minX,minY,maxX,maxY" in the invariant culture, as the drawing tools take a box.</summary>
+    public string ToCliString() => string.Create(CultureInfo.InvariantCulture, $"{MinX},{MinY},{MaxX},{MaxY}");
 
     public JsonObject ToJson() => new()
     {

@@ -381,13 +381,19 @@ internal sealed partial class MechanicalDiagnosticService
         return string.IsNullOrWhiteSpace(raw) ? result.Message : raw;
     }
 
-    public MechanicalEvidenceImageFile ResolveEvidenceImage(string encodedPath)
+    public MechanicalEvidenceImageFile ResolveEvidenceImage(string encodedPath) => ResolveEvidenceImage(encodedPath, _paths);
+
+    /// <summary>
+    /// An image under the runtime directory, named by the Base64 of its UTF-8 path; the drawing
+    /// part serves its evidence images the same way.
+    /// </summary>
+    internal static MechanicalEvidenceImageFile ResolveEvidenceImage(string encodedPath, AppPaths paths)
     {
         var decoded = Encoding.UTF8.GetString(Convert.FromBase64String(encodedPath));
         var full = Path.GetFullPath(decoded);
         // The trailing separator stops a sibling such as "runtime2" from passing the prefix check
         // against "runtime".
-        var runtimeRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(_paths.RuntimeDir)) + Path.DirectorySeparatorChar;
+        var runtimeRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(paths.RuntimeDir)) + Path.DirectorySeparatorChar;
         if (!full.StartsWith(runtimeRoot, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException("image path is outside the runtime directory.");

@@ -44,16 +44,14 @@ builder.Services.AddSingleton<SolidWorksExtractor>();
 builder.Services.AddSingleton<SolidWorksConnectionService>();
 builder.Services.AddMechanicalDiagnostics();
 builder.Services.AddDwgDraft();
-// joins with the drawing diagnostics part
-// builder.Services.AddDrawingAssemblyDiagnostics();
+builder.Services.AddDrawingAssemblyDiagnostics();
 
 var app = builder.Build();
 
 app.UseCors();
 app.MapMechanicalDiagnosticApi();
 app.MapDwgDraftApi();
-// joins with the drawing diagnostics part
-// app.MapDrawingAssemblyDiagnosticApi();
+app.MapDrawingAssemblyDiagnosticApi();
 
 app.MapGet("/health", (KnowledgeRepository knowledge, AppPaths paths) => new
 {

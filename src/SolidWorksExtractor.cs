@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 
 /// <summary>
@@ -40,27 +39,11 @@ internal sealed class SolidWorksExtractor
         var outputPath = Path.Combine(_paths.RuntimeDir, "part-feature-audit", Guid.NewGuid().ToString("N") + ".json");
         Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
 
-        var startInfo = new ProcessStartInfo
-        {
-            FileName = "dotnet",
-            WorkingDirectory = _paths.Agent4Root,
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
-        };
-        foreach (var arg in new[] { "run", "--project", projectPath, "-c", "Release", "--" }.Concat(source).Concat(new[] { "--output", outputPath }))
-        {
-            startInfo.ArgumentList.Add(arg);
-        }
-
-        using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Failed to start tool: " + projectPath);
-        var stdoutTask = process.StandardOutput.ReadToEndAsync();
-        var stderrTask = process.StandardError.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        if (process.ExitCode != 0)
+        var result = await ToolProcess.RunAsync("dotnet", ToolProcess.DotnetRun(projectPath, source.Concat(new[] { "--output", outputPath })), _paths.Agent4Root);
+        if (result.ExitCode != 0)
         {
             throw new InvalidOperationException(
-                $"PartFeatureAudit failed. exit={process.ExitCode}\n{await stdoutTask}\n{await stderrTask}");
+                $"PartFeatureAudit failed. exit={result.ExitCode}\n{result.StandardOutput}\n{result.StandardError}");
         }
 
         using var doc = JsonDocument.Parse(await File.ReadAllTextAsync(outputPath));

@@ -44,13 +44,13 @@ public sealed class DwgDraftTests
     {
         var (status, body) = await TestHost.PostAsync(Api + "/extract", new { drawing_path = Drawing, use_bridge = false });
         Assert.Equal(200, status);
-        Assert.Equal(32, body.GetProperty("entity_count").GetInt32());
-        Assert.Equal(18, body.GetProperty("type_counts").GetProperty("ac_db_line").GetInt32());
+        Assert.Equal(36, body.GetProperty("entity_count").GetInt32());
+        Assert.Equal(20, body.GetProperty("type_counts").GetProperty("ac_db_line").GetInt32());
         Assert.Equal(3, Count(body, "dimensional-tolerances"));
         Assert.Equal(1, Count(body, "roughness"));
         Assert.Equal(1, Count(body, "datums"));
         Assert.Equal(1, Count(body, "geometric-tolerances"));
-        Assert.Equal(22, Count(body, "geometry"));
+        Assert.Equal(24, Count(body, "geometry"));
         Assert.All(body.GetProperty("category_files").EnumerateArray(), file => Assert.True(file.GetProperty("exists").GetBoolean()));
     }
 
@@ -99,10 +99,10 @@ public sealed class DwgDraftTests
     [Fact]
     public async Task Latest_extraction_and_its_categories_are_read_back()
     {
-        await TestHost.PostAsync(Api + "/extract", new { drawing_path = Drawing, max_entities = 28, use_bridge = false });
+        await TestHost.PostAsync(Api + "/extract", new { drawing_path = Drawing, max_entities = 33, use_bridge = false });
         var latest = (await TestHost.GetAsync(Api + "/latest-extraction")).Body;
         Assert.True(latest.GetProperty("found").GetBoolean());
-        Assert.Equal(28, latest.GetProperty("manifest").GetProperty("entity_count").GetInt32());
+        Assert.Equal(33, latest.GetProperty("manifest").GetProperty("entity_count").GetInt32());
         var (status, roughness) = await TestHost.GetAsync(Api + "/latest-extraction/category/ROUGHNESS");
         Assert.Equal(200, status);
         Assert.Equal("Ra 0.8", roughness.GetProperty("data")[0].GetProperty("text").GetString());

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-namespace Agent4.Api;
-
 internal sealed partial class DrawingAssemblyDiagnosticService
 {
     /// <summary>

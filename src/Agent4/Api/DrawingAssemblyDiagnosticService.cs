@@ -4,10 +4,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Path = System.IO.Path;
 using Agent4.Api;
-using Agent4.Api.TemplateRuntime;
-using Agent4.Api.Utilities;
-
-namespace Agent4.Api;
 
 internal sealed partial class DrawingAssemblyDiagnosticService
 {

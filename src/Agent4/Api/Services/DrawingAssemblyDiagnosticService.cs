@@ -2,9 +2,6 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Agent4.DwgContoursProbe;
-
-namespace Agent4.Api.Services;
 
 internal sealed partial class DrawingAssemblyDiagnosticService
 {

@@ -9,6 +9,16 @@ internal sealed record DrawingLayer(string Name, string Linetype, int Lineweight
 
 internal static class DrawingRows
 {
+    /// <summary>The rows of every entity of a stand-in drawing, its layers resolving ByLayer.</summary>
+    public static List<JsonObject> Read(string path)
+    {
+        var drawing = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
+        var layers = (drawing["layers"] as JsonArray ?? new JsonArray())
+            .Select(layer => new DrawingLayer((string)layer!["name"]!, (string?)layer["linetype"] ?? "Continuous", (int?)layer["lineweight"] ?? 25))
+            .ToDictionary(layer => layer.Name);
+        return drawing["entities"]!.AsArray().Select((entity, index) => Row(entity!.AsObject(), index, layers)).ToList();
+    }
+
     private static readonly string[] CommonKeys = { "space", "index", "object_name", "handle", "layer", "linetype", "color", "lineweight" };
 
     public static JsonObject Row(JsonObject entity, int index, IReadOnlyDictionary<string, DrawingLayer> layers)

@@ -2,7 +2,8 @@
 // its layers and entities as JSON, see stubs/README.md) — or, with --reuse-extraction-dir, the
 // rows of an earlier extraction — and writes what the AutoCAD extractor writes: manifest.json and
 // the category files (entities-common, geometry, annotations, dimensions, dimensional-tolerances,
-// roughness, geometric-tolerances, datums, unknown-entities). AutoCAD itself is never started.
+// roughness, geometric-tolerances, datums, unknown-entities), and the views of the drawing (see
+// DrawingViews). AutoCAD itself is never started.
 using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -21,7 +22,7 @@ try
 
     var rows = reuseDir is { Length: > 0 } && reuseDir != "true"
         ? ReuseRows(Path.GetFullPath(reuseDir))
-        : ReadDrawing(drawingPath).Take(maxEntities).ToList();
+        : DrawingRows.Read(drawingPath).Take(maxEntities).ToList();
     var categories = new Dictionary<string, JsonArray>
     {
         ["entities-common"] = new(), ["geometry"] = new(), ["annotations"] = new(), ["dimensions"] = new(),
@@ -77,6 +78,7 @@ try
         ["category_files"] = categoryFiles
     };
     File.WriteAllText(Path.Combine(outputDir, "manifest.json"), manifest.ToJsonString(json));
+    DrawingViews.Write(rows, outputDir, options.Get("main-view-seed-mode").Trim(), options.Get("main-view-reference-selection"), json);
     Console.WriteLine($"extracted {rows.Count} entities of {drawingPath} to {outputDir}");
     return 0;
 }
@@ -84,15 +86,6 @@ catch (Exception ex)
 {
     Console.Error.WriteLine("AutoCadDwgExtractor: " + ex.Message);
     return 1;
-}
-
-static List<JsonObject> ReadDrawing(string path)
-{
-    var drawing = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
-    var layers = (drawing["layers"] as JsonArray ?? new JsonArray())
-        .Select(layer => new DrawingLayer((string)layer!["name"]!, (string?)layer["linetype"] ?? "Continuous", (int?)layer["lineweight"] ?? 25))
-        .ToDictionary(layer => layer.Name);
-    return drawing["entities"]!.AsArray().Select((entity, index) => DrawingRows.Row(entity!.AsObject(), index, layers)).ToList();
 }
 
 // The full rows of an earlier extraction, in their original order.

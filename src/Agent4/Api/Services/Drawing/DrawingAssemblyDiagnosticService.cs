@@ -5,11 +5,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
-namespace Agent4.Api.Services.Drawing;
-
 internal sealed partial class DrawingAssemblyDiagnosticService
 {
-    private readonly AppPaths _paths;
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
