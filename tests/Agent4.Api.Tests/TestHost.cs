@@ -63,6 +63,9 @@ internal static class TestHost
 
     private static string StartAiStandIn()
     {
+        // The pipeline's scripts run with PowerShell 7 (pwsh), installed as a global dotnet tool.
+        Environment.SetEnvironmentVariable("PATH", Environment.GetEnvironmentVariable("PATH") + Path.PathSeparator
+            + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet", "tools"));
         var dll = Directory.EnumerateFiles(Path.Combine(Root, "stubs", "OpenAiStandIn", "bin"), "OpenAiStandIn.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc)
             .First();
