@@ -6,26 +6,8 @@
 using System.Text;
 using System.Text.Json.Nodes;
 
-var options = ToolArgs.Parse(args);
-if (options.Positional.Count == 0)
+if (ModelEvidence.ExtractFromCommandLine(args, "BrepFaultProbe <model.SLDASM> --output <dir> [--no-ai] [--deep] [--max-iterations N] [--model M] ...") is not var (model, outputDir, options))
 {
-    Console.Error.WriteLine("usage: BrepFaultProbe <model.SLDASM> --output <dir> [--no-ai] [--deep] [--max-iterations N] [--model M] ...");
-    return 2;
-}
-
-var outputDir = options.Require("output");
-Directory.CreateDirectory(outputDir);
-var status = new RunStatus(Path.Combine(outputDir, "extractions", "primary_y", "run_status.json"));
-StandInAssembly model;
-try
-{
-    model = StandInAssembly.Load(options.Positional[0]);
-    ModelEvidence.Extract(model, outputDir, status);
-}
-catch (Exception ex)
-{
-    status.Fail(ex.Message);
-    Console.Error.WriteLine(ex.Message);
     return 1;
 }
 

@@ -139,6 +139,35 @@ internal static class ModelEvidence
 
     public static string GroupImage(StandInGroup group) => $"functional_group_evidence/{group.Id}/overview.png";
 
+    /// <summary>
+    /// The evidence step of a tool's command line "&lt;model&gt; --output &lt;dir&gt; …": the model is read
+    /// and its evidence written; null after the error is printed and the run status marked failed.
+    /// </summary>
+    public static (StandInAssembly Model, string OutputDir, ToolArgs Options)? ExtractFromCommandLine(string[] args, string usage)
+    {
+        var options = ToolArgs.Parse(args);
+        if (options.Positional.Count == 0)
+        {
+            Console.Error.WriteLine("usage: " + usage);
+            return null;
+        }
+        var outputDir = options.Require("output");
+        Directory.CreateDirectory(outputDir);
+        var status = new RunStatus(Path.Combine(outputDir, "extractions", "primary_y", "run_status.json"));
+        try
+        {
+            var model = StandInAssembly.Load(options.Positional[0]);
+            Extract(model, outputDir, status);
+            return (model, outputDir, options);
+        }
+        catch (Exception ex)
+        {
+            status.Fail(ex.Message);
+            Console.Error.WriteLine(ex.Message);
+            return null;
+        }
+    }
+
     /// <summary>The B-rep evidence of the model: section report, images and their manifest.</summary>
     public static void Extract(StandInAssembly model, string outputDir, RunStatus status)
     {
