@@ -167,8 +167,10 @@ internal sealed partial class MechanicalDiagnosticService
 
         using var graphDoc = JsonDocument.Parse(File.ReadAllText(graphPath));
         var componentIds = request.ComponentIds.Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()).ToList();
+        // The run's own graph is validated, as /diagnose does; the filtered graph, which keeps no
+        // coverage audit, serves the retrieval and the preview only.
+        var contractIssues = ValidateSemanticGraphForRetrieval(NormalizeSemanticGraphForRetrieval(graphDoc.RootElement, outputDir));
         var graph = NormalizeSemanticGraphForRetrieval(FilterSemanticGraphByComponents(graphDoc.RootElement, componentIds), outputDir);
-        var contractIssues = ValidateSemanticGraphForRetrieval(graph);
         var retrieval = RetrieveKnowledgeCandidates(graph, request.MaxRulesPerUnit);
         WriteStagedKnowledgeRetrievalArtifacts(outputDir, retrieval);
         var report = BuildRetrievalOnlyReport(retrieval, contractIssues, componentIds);

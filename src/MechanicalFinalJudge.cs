@@ -10,6 +10,9 @@ internal static class MechanicalFinalJudge
 {
     private const int MaxSubgraphChars = 4000;
 
+    // The one line the AI answers for a unit in which no rule is violated or doubtful.
+    private const string NoFindingsLine = "未发现触犯或需复核的规则";
+
     public static async Task<MechanicalFinalJudgeResult> CallPerUnitAsync(
         string model,
         string apiKey,
@@ -45,7 +48,11 @@ internal static class MechanicalFinalJudge
                     model, apiKey, baseUrl, apiMode, proxy, BuildUnitPrompt(unit, graph.RootElement, images ?? new()), images ?? new(), maxImages, rawResponsePath);
                 status = answer.Status;
                 message = answer.Message;
-                if (answer.Status == "ok")
+                if (answer.Status == "ok" && answer.Text.Trim() == NoFindingsLine)
+                {
+                    message = "no violated rule";
+                }
+                else if (answer.Status == "ok")
                 {
                     report.AppendLine(answer.Text.Trim()).AppendLine();
                 }
@@ -99,6 +106,7 @@ internal static class MechanicalFinalJudge
         prompt.AppendLine("- 问题部位：<零件与部位>");
         prompt.AppendLine("- 为什么错：<依据事实的理由>");
         prompt.AppendLine("- 建议：<修改建议>");
+        prompt.AppendLine($"若没有触犯或需复核的规则，只输出这一行：{NoFindingsLine}");
         prompt.AppendLine();
         prompt.AppendLine("## 局部单元");
         prompt.AppendLine($"- unit_key: {unit.UnitKey}");

@@ -83,6 +83,19 @@ public sealed class MechanicalTests
     }
 
     [Fact]
+    public async Task A_unit_the_AI_finds_clean_adds_no_block_and_no_failure()
+    {
+        // The housing boss's only candidate, 18.2.2, shares too little with its facts for the stand-in.
+        var body = await Diagnosed.Value;
+        Assert.Equal("ok", body.GetProperty("final_status").GetString());
+        var stage = JsonNode.Parse(File.ReadAllText(Path.Combine(body.GetProperty("output_dir").GetString()!, "final_judgement_group_internal_parts", "final_ai_diagnostic_response.json")))!;
+        var boss = stage["units"]!.AsArray().Single(unit => ((string?)unit!["unit_key"])!.Contains("component_4_f2"))!;
+        Assert.Equal("no violated rule", (string?)boss["message"]);
+        Assert.DoesNotContain("18.2.2", body.GetProperty("final_report_markdown").GetString());
+        Assert.DoesNotContain("未发现", body.GetProperty("final_report_markdown").GetString());
+    }
+
+    [Fact]
     public async Task Background_diagnosis_is_polled_to_completion()
     {
         var (status, job) = await TestHost.PostAsync(Api + "/diagnose/start", new { model_path = Model, output_dir = "tests/mechanical/job" });
@@ -139,9 +152,12 @@ public sealed class MechanicalTests
         var outputDir = (await Diagnosed.Value).GetProperty("output_dir").GetString();
         var (status, body) = await TestHost.PostAsync(Api + "/diagnose/retrieve-existing", new { output_dir = outputDir, component_ids = new[] { "component_4" } });
         Assert.Equal(200, status);
+        Assert.True(body.GetProperty("ok").GetBoolean());
+        Assert.Empty(body.GetProperty("contract_issues").EnumerateArray());
         var units = body.GetProperty("retrieval").GetProperty("units").EnumerateArray().ToList();
         Assert.All(units, unit => Assert.Equal("component_4", unit.GetProperty("component_id").GetString()));
         Assert.Contains("Component filter: `component_4`", body.GetProperty("report_markdown").GetString());
+        Assert.Contains("18.2.2 score=", body.GetProperty("report_markdown").GetString());
         Assert.All(body.GetProperty("artifacts").EnumerateArray(), artifact => Assert.True(artifact.GetProperty("exists").GetBoolean()));
     }
 

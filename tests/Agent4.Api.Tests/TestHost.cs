@@ -21,7 +21,15 @@ internal static class TestHost
 
     public static readonly WebApplicationFactory<Program> Factory = CreateFactory(StartAiStandIn());
 
-    public static HttpClient Client { get; } = Factory.CreateClient();
+    // The full drawing run has no time limit of its own and takes minutes on a busy machine.
+    public static HttpClient Client { get; } = CreateClient();
+
+    private static HttpClient CreateClient()
+    {
+        var client = Factory.CreateClient();
+        client.Timeout = Timeout.InfiniteTimeSpan;
+        return client;
+    }
 
     public static T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
 
