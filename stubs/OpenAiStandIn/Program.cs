@@ -190,21 +190,17 @@ static string Tolerance(string prompt, string id)
     var facts = Facts(prompt, "candidate_id", id);
     var chunks = Chunks(prompt, id);
     var interfaces = Values(facts, "interface_group_id");
-    var components = Join(Values(facts, "component_a").Concat(Values(facts, "component_b")).Distinct());
+    var components = Join(Pair(facts, "component").Distinct());
     var (binding, text, size) = (Value(facts, "binding_status"), Value(facts, "text"), Value(facts, "nominal_size_mm"));
-    var reasons = new List<string>();
-    if (id.StartsWith("missing_")) reasons.Add($"接口 {Join(interfaces)}（{components}，直径 {Value(facts, "diameter_mm")} mm）在图中没有公差标注");
-    else
-    {
-        if (facts.Length == 0) reasons.Add("提示中没有该候选的事实");
-        if (binding.Contains("diameter_only")) reasons.Add($"{text} 只凭名义尺寸 {size} mm 绑定到三维接口（{binding}）");
-        if (binding.StartsWith("no_")) reasons.Add($"{text} 没有可绑定的三维接口（{binding}）");
-        if (interfaces.Count > 1) reasons.Add($"名义尺寸 {size} mm 对应 {interfaces.Count} 个三维接口：{Join(interfaces)}");
-        if (Value(facts, "fit_completeness") == "single_designation") reasons.Add($"{text} 只有单边公差带 {Value(facts, "fit_code")}");
-        if (Values(facts, "parse_warnings") is { Count: > 0 } warnings) reasons.Add($"{text} 的解析警告：{Join(warnings)}");
-        if (Value(facts, "function_binding_status") == "not_found") reasons.Add("接口功能未找到（function_binding_status=not_found）");
-        if (chunks.Count == 0) reasons.Add("没有检索到该候选的知识规则");
-    }
+    var warnings = Values(facts, "parse_warnings");
+    var reasons = id.StartsWith("missing_")
+        ? new List<string> { $"接口 {Join(interfaces)}（{components}，直径 {Value(facts, "diameter_mm")} mm）在图中没有公差标注" }
+        : Reasons(facts, chunks,
+            (binding.Contains("diameter_only"), $"{text} 只凭名义尺寸 {size} mm 绑定到三维接口（{binding}）"),
+            (binding.StartsWith("no_"), $"{text} 没有可绑定的三维接口（{binding}）"),
+            (interfaces.Count > 1, $"名义尺寸 {size} mm 对应 {interfaces.Count} 个三维接口：{Join(interfaces)}"),
+            (Value(facts, "fit_completeness") == "single_designation", $"{text} 只有单边公差带 {Value(facts, "fit_code")}"),
+            (warnings.Count > 0, $"{text} 的解析警告：{Join(warnings)}"));
     var verdict = id.StartsWith("missing_") ? "missing" : reasons.Count > 0 ? "needs_review" : "correct";
     if (verdict == "correct") reasons.Add($"接口 {Join(interfaces)}、名义尺寸 {size} mm、DWG 标注 {text} 与知识规则 {Join(chunks)} 四方证据闭合");
     return string.Join("\n",
@@ -228,25 +224,20 @@ static string Roughness(string prompt, string id)
     var facts = Facts(prompt, "candidate_id", id);
     var chunks = Chunks(prompt, id);
     var interfaces = Join(Values(facts, "interface_group_id"));
-    var components = Join(Values(facts, "component_a").Concat(Values(facts, "component_b")).Distinct());
+    var components = Join(Pair(facts, "component").Distinct());
     var (binding, text) = (Value(facts, "binding_status"), Value(facts, "text"));
-    var reasons = new List<string>();
-    if (id.StartsWith("missing_")) reasons.Add($"接口 {interfaces}（{components}）的接触面（{Join(Values(facts, "surface_process_role_a").Concat(Values(facts, "surface_process_role_b")))}）没有粗糙度标注");
-    else
-    {
-        if (facts.Length == 0) reasons.Add("提示中没有该候选的事实");
-        if (binding.StartsWith("no_")) reasons.Add($"{text} 没有绑定到三维接口面（{binding}）");
-        if (Value(facts, "scope").Contains("global")) reasons.Add($"{text} 是全局“其余”标注，不能覆盖关键配合面");
-        if (Value(facts, "function_binding_status") == "not_found") reasons.Add("接口功能未找到（function_binding_status=not_found）");
-        if (chunks.Count == 0) reasons.Add("没有检索到该候选的知识规则");
-    }
+    var reasons = id.StartsWith("missing_")
+        ? new List<string> { $"接口 {interfaces}（{components}）的接触面（{Join(Pair(facts, "surface_process_role"))}）没有粗糙度标注" }
+        : Reasons(facts, chunks,
+            (binding.StartsWith("no_"), $"{text} 没有绑定到三维接口面（{binding}）"),
+            (Value(facts, "scope").Contains("global"), $"{text} 是全局“其余”标注，不能覆盖关键配合面"));
     var verdict = id.StartsWith("missing_") ? "missing" : reasons.Count > 0 ? "needs_review" : "correct";
     if (verdict == "correct") reasons.Add($"{text} 落在接口 {interfaces} 的面上，与知识规则 {Join(chunks)} 一致");
     return string.Join("\n",
         $"- 粗糙度候选ID：{id}",
         $"- 判定：{verdict}",
         verdict == "missing" ? "- DWG图元：无" : $"- DWG图元：handle {Or(Value(facts, "handle"))}、原文 {Or(text)}、{Or(Value(facts, "parameter"))} {Or(Value(facts, "value_um"))} μm、{Or(Value(facts, "scope"))}",
-        $"- 目标表面：{Or(components)}、face {Or(Join(Values(facts, "face_a").Concat(Values(facts, "face_b"))))}、{Or(interfaces)}",
+        $"- 目标表面：{Or(components)}、face {Or(Join(Pair(facts, "face")))}、{Or(interfaces)}",
         $"- 接口功能和连接方式：{Or(Value(facts, "function_binding_status"))}、相对运动 {Or(Value(facts, "relative_motion_intent"))}",
         $"- 期望粗糙度范围及知识 chunk_id：{Or(Join(chunks))}",
         $"- 证据链与推理：{string.Join("；", reasons)}",
@@ -286,6 +277,19 @@ static List<string> Values(string facts, string key) =>
         .ToList();
 
 static string Value(string facts, string key) => Values(facts, key).FirstOrDefault() ?? "";
+
+// The values of a key's two sides, "<key>_a" then "<key>_b".
+static IEnumerable<string> Pair(string facts, string key) => Values(facts, key + "_a").Concat(Values(facts, key + "_b"));
+
+// The reasons to review a candidate: no facts about it, the findings of its kind, no interface
+// function, no retrieved rule.
+static List<string> Reasons(string facts, List<string> chunks, params (bool Found, string Reason)[] findings) =>
+    findings.Prepend((Found: facts.Length == 0, Reason: "提示中没有该候选的事实"))
+        .Append((Found: Value(facts, "function_binding_status") == "not_found", Reason: "接口功能未找到（function_binding_status=not_found）"))
+        .Append((Found: chunks.Count == 0, Reason: "没有检索到该候选的知识规则"))
+        .Where(finding => finding.Found)
+        .Select(finding => finding.Reason)
+        .ToList();
 
 // The chunk ids the retrieval results carry for a candidate: each result names its chunk first
 // and its candidate last.
