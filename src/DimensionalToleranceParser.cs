@@ -5,10 +5,11 @@ internal static class DimensionalToleranceParser
 {
     /// <summary>
     /// One or two letters with no letter before them, then grade 01, 0 or 1–18. The (?!\d)
-    /// lookahead rejects "H19" rather than matching it as H1; "H7/g6" yields H7 and g6.
+    /// lookahead rejects "H19" rather than matching it as H1; "H7/g6" yields H7 and g6. The radius
+    /// prefix that starts a text ("R5") is no designation.
     /// </summary>
     private static readonly Regex FitDesignationRegex = new(
-        @"(?<![A-Za-z])(?<letters>[A-Za-z]{1,2})\s*(?<grade>01|0|1[0-8]|[1-9])(?!\d)",
+        @"(?<![A-Za-z])(?!(?<=^\s*)[Rr]\s*\d)(?<letters>[A-Za-z]{1,2})\s*(?<grade>01|0|1[0-8]|[1-9])(?!\d)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex ExplicitDeviationRegex = new(
@@ -78,7 +79,7 @@ internal static class DimensionalToleranceParser
         // This is a literal backslash-S stacked-markup check, not a regex, so any text carrying
         // that markup counts as a tolerance.
         return combined.Contains(@"\S", StringComparison.OrdinalIgnoreCase)
-               || FitDesignationRegex.IsMatch(Normalize(combined))
+               || FitDesignationRegex.IsMatch(Normalize(rawText)) || FitDesignationRegex.IsMatch(Normalize(text))
                || Regex.IsMatch(combined, @"[+\-±]\s*\d+(?:\.\d+)?", RegexOptions.CultureInvariant);
     }
 

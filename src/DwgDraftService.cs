@@ -177,8 +177,11 @@ internal sealed class DwgDraftService
         TraceExternalExtractor("process_start");
         using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Failed to start AutoCadDwgExtractor.");
         TraceExternalExtractor($"process_started pid={process.Id}");
+        // Standard error is drained while standard output is read, so a full stderr pipe cannot
+        // block the extractor.
+        var standardErrorTask = process.StandardError.ReadToEndAsync();
         var standardOutput = process.StandardOutput.ReadToEnd();
-        var standardError = process.StandardError.ReadToEnd();
+        var standardError = standardErrorTask.GetAwaiter().GetResult();
         process.WaitForExit();
         TraceExternalExtractor($"process_exit exit_code={process.ExitCode}; stdout_len={standardOutput.Length}; stderr_len={standardError.Length}");
         if (process.ExitCode != 0)
@@ -555,7 +558,7 @@ internal sealed class DwgDraftService
     private static Dictionary<string, object?> ExtractDetails(object entity, string objectName)
     {
         var details = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-        if (objectName.Contains("Line", StringComparison.OrdinalIgnoreCase))
+        if (objectName.Contains("Line", StringComparison.OrdinalIgnoreCase) && !objectName.Contains("Spline", StringComparison.OrdinalIgnoreCase) && !IsDimension(objectName))
         {
             AddPoint(details, "start", GetProperty(entity, "StartPoint"));
             AddPoint(details, "end", GetProperty(entity, "EndPoint"));
@@ -568,7 +571,7 @@ internal sealed class DwgDraftService
             details["radius"] = radius;
             details["diameter"] = radius.HasValue ? radius.Value * 2 : null;
         }
-        else if (objectName.Contains("Arc", StringComparison.OrdinalIgnoreCase))
+        else if (objectName.Contains("Arc", StringComparison.OrdinalIgnoreCase) && !IsDimension(objectName))
         {
             AddPoint(details, "center", GetProperty(entity, "Center"));
             details["radius"] = ToDouble(GetProperty(entity, "Radius"));

@@ -36,7 +36,7 @@ internal sealed record DwgLineUse
     public string StableKey => string.IsNullOrWhiteSpace(Handle)
         ? SourceHandles.Count > 0
             ? string.Join("|", SourceHandles)
-            : $"{Source}:{Index}:{Kind}:{Layer}:{Linetype}:{StartX:0.###},{StartY:0.###}-{EndX:0.###},{EndY:0.###}"
+            : string.Create(CultureInfo.InvariantCulture, $"{Source}:{Index}:{Kind}:{Layer}:{Linetype}:{StartX:0.###},{StartY:0.###}-{EndX:0.###},{EndY:0.###}")
         : Handle;
 
     /// <summary>
@@ -177,10 +177,10 @@ internal sealed record DwgLineUse
         if (objectName.Contains("Hatch", StringComparison.OrdinalIgnoreCase)) return "hatch";
         if (objectName.Contains("Dimension", StringComparison.OrdinalIgnoreCase)) return "dimension";
         if (objectName.Contains("Leader", StringComparison.OrdinalIgnoreCase)) return "leader";
+        if (objectName.Contains("Spline", StringComparison.OrdinalIgnoreCase)) return "spline";
         if (objectName.Contains("Line", StringComparison.OrdinalIgnoreCase)) return "line";
         if (objectName.Contains("Circle", StringComparison.OrdinalIgnoreCase)) return "circle";
         if (objectName.Contains("Arc", StringComparison.OrdinalIgnoreCase)) return "arc";
-        if (objectName.Contains("Spline", StringComparison.OrdinalIgnoreCase)) return "spline";
         return "";
     }
 

@@ -195,10 +195,13 @@ internal sealed partial class MechanicalDiagnosticService
         }
 
         // Units with neither a retrieval sentence nor a pattern type have nothing to match rules
-        // against, so they are dropped before deduplication.
+        // against, so they are dropped before deduplication. A unit without any id is keyed by
+        // its content.
         return units
             .Where(unit => !string.IsNullOrWhiteSpace(unit.RetrievalSentence) || !string.IsNullOrWhiteSpace(unit.PatternType))
-            .GroupBy(unit => FirstNonEmpty(BuildUnitKey(unit.ComponentId, unit.LocalId, unit.DedupKey, unit.AnchorId), $"{unit.PrimaryView}|{unit.PatternType}|{CleanKnowledgeText(unit.RetrievalSentence)}"), StringComparer.OrdinalIgnoreCase)
+            .GroupBy(unit => FirstNonEmpty(unit.ComponentId, unit.LocalId, unit.DedupKey, unit.AnchorId) == ""
+                ? $"{unit.PrimaryView}|{unit.PatternType}|{CleanKnowledgeText(unit.RetrievalSentence)}"
+                : BuildUnitKey(unit.ComponentId, unit.LocalId, unit.DedupKey, unit.AnchorId), StringComparer.OrdinalIgnoreCase)
             .Select(group =>
             {
                 // The first unit in each group wins, and later duplicates are discarded without

@@ -177,9 +177,9 @@ internal sealed partial class MechanicalDiagnosticService
 
     private static string ExtractRuleId(string text)
     {
-        // Only ids under 18 or 19 are recognized, e.g. "对应禁忌：18.2.3 孔距过小" yields "18.2.3"; the
-        // first match wins, so a line citing two rules keeps only the first.
-        var match = Regex.Match(text ?? "", @"18\.\d+(?:\.\d+)*|19\.\d+(?:\.\d+)*");
+        // Only ids under 18 to 24 are recognized, e.g. "对应禁忌：18.2.3 孔距过小" yields "18.2.3";
+        // the first match wins, so a line citing two rules keeps only the first.
+        var match = Regex.Match(text ?? "", @"(?:1[89]|2[0-4])\.\d+(?:\.\d+)*");
         return match.Success ? match.Value : "";
     }
 

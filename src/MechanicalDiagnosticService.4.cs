@@ -38,7 +38,7 @@ internal sealed partial class MechanicalDiagnosticService
             // Names the unit cites itself outrank any scoring, so the scored tiers are skipped
             // whenever one of these names resolves to an image.
             var explicitImages = SelectExplicitEvidenceImages(unit, unseenScopedImages, maxImages);
-            if (explicitImages.Count > 0)
+            if (explicitImages.Count > 0 && !string.IsNullOrWhiteSpace(unit.UnitKey))
             {
                 result[unit.UnitKey] = explicitImages;
                 continue;
@@ -248,7 +248,7 @@ internal sealed partial class MechanicalDiagnosticService
         }
 
         var text = $"{image.Name} {image.FilePath}".Replace('\\', '/').ToLowerInvariant();
-        return componentIds.Any(id => text.Contains(id.ToLowerInvariant(), StringComparison.OrdinalIgnoreCase));
+        return componentIds.Any(id => ContainsComponentToken(text, id.ToLowerInvariant()));
     }
 
     private static void AddComponentIdsFromText(string? text, HashSet<string> ids)
@@ -342,7 +342,7 @@ internal sealed partial class MechanicalDiagnosticService
             // replaced are tried, because image paths use underscores.
             var token = Regex.Replace(match.Value.ToLowerInvariant(), @"\s+", "_");
             var compact = token.Replace("-", "_");
-            if (combined.Contains(token, StringComparison.OrdinalIgnoreCase) || combined.Contains(compact, StringComparison.OrdinalIgnoreCase))
+            if (ContainsComponentToken(combined, token) || ContainsComponentToken(combined, compact))
             {
                 score += 30;
             }
@@ -436,6 +436,13 @@ internal sealed partial class MechanicalDiagnosticService
     /// </summary>
     [GeneratedRegex(@"\bcomponent[_\-\s]*\d+\b|\bpart[_\-\s]*\d+\b", RegexOptions.IgnoreCase)]
     private static partial Regex ComponentTokenRegex();
+
+    /// <summary>
+    /// Whether the text holds the token with no digit right after it, so "part_1" is not found in
+    /// "part_12".
+    /// </summary>
+    private static bool ContainsComponentToken(string text, string token) =>
+        Regex.IsMatch(text, Regex.Escape(token) + @"(?!\d)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     private static int ScoreImageForIssue(string issueText, MechanicalEvidenceImage image)
     {

@@ -473,8 +473,8 @@ internal sealed partial class MechanicalDiagnosticService
     private static bool IsRefinedRuleId(string ruleId)
     {
         // The prefixes are compared as literal text, so "18." matches "18.2" but not "180".
-        return ruleId.StartsWith("18.", StringComparison.OrdinalIgnoreCase) ||
-               ruleId.StartsWith("19.", StringComparison.OrdinalIgnoreCase);
+        // Chapters 18 (parts) to 24 (the assembly package's 19–24) are refined.
+        return Enumerable.Range(18, 7).Any(chapter => ruleId.StartsWith(chapter.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".", StringComparison.OrdinalIgnoreCase));
     }
 
     private static HashSet<string> Tokenize(string text)

@@ -114,12 +114,13 @@ internal sealed partial class MechanicalDiagnosticService
                 ? null
                 : (unit, completed, total) =>
                 {
-                    // Treats the first `completed` units of retrieval.Units as finished. This only
-                    // holds because the functional-group stage runs before the part stage and each
-                    // stage reports counts offset by the units already done.
+                    // Treats the first `completed` units in stage order as finished: the
+                    // functional-group stage runs before the part stage and each stage reports
+                    // counts offset by the units already done.
                     job.ProcessedUnits = completed;
                     job.TotalUnits = total;
                     var completedUnitKeys = retrieval.Units
+                        .OrderBy(item => IsFunctionalGroupJudgementUnit(item) ? 0 : 1)
                         .Take(completed)
                         .Select(item => item.UnitKey)
                         .ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -47,7 +47,7 @@ internal sealed class SolidWorksConnectionService
                 FileName = exe,
                 UseShellExecute = true,
                 WorkingDirectory = Path.GetDirectoryName(exe) ?? _paths.Agent4Root
-            });
+            })?.Dispose();
 
             // The loop polls every 1.5 s for up to 45 s, which is about 30 attempts. The sleep
             // comes first because an attempt made immediately after Process.Start would almost
@@ -425,9 +425,10 @@ internal sealed class SolidWorksConnectionService
             }
             dim ??= InvokeCom(item, "GetDimension") as SolidWorks.Interop.sldworks.Dimension;
             if (dim == null) continue;
+            // SystemValue is in metres, or radians for an angle. Angles, and zero and negative
+            // values, are left out, so only lengths appear.
+            if (dim.GetType() == (int)SolidWorks.Interop.swconst.swDimensionParamType_e.swDimensionParamTypeDoubleAngular) continue;
             var valueMm = dim.SystemValue * 1000.0;
-            // SystemValue is in metres. Zero and negative values are left out, so angles or
-            // dimensions without a value never appear.
             if (valueMm <= 0) continue;
             var name = FirstNonEmpty(dim.GetNameForSelection(), dim.Name);
             dimensions.Add(new SketchDimensionInfo(name, Math.Round(valueMm, 4)));

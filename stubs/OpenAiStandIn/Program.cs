@@ -72,7 +72,7 @@ static IEnumerable<(string Type, string Text)> Parts(JsonNode? content)
 
 static string Reply(string prompt, int imageCount)
 {
-    var rules = Regex.Matches(prompt, @"(?m)^###\s+(1[89]\.\d+(?:\.\d+)*)\s+(.+?)\s*$");
+    var rules = Regex.Matches(prompt, @"(?m)^###\s+((?:1[89]|2[0-4])\.\d+(?:\.\d+)*)\s+(.+?)\s*$");
     if (rules.Count > 0) return Judge(prompt, rules);
     if (Skeleton(prompt) is JsonObject skeleton) return Fill(skeleton, prompt, imageCount);
     var sections = Regex.Matches(prompt, @"(?m)^##\s+(\d+\.\s*\S+)\s*$").Select(match => match.Groups[1].Value).Distinct().ToList();

@@ -61,6 +61,7 @@ namespace SolidWorks.Interop.sldworks
 
     public interface Dimension
     {
+        int GetType();
         double SystemValue { get; set; }
         string GetNameForSelection();
         string Name { get; set; }
@@ -128,5 +129,10 @@ namespace SolidWorks.Interop.swconst
     public enum swBodyType_e
     {
         swAllBodies,
+    }
+
+    public enum swDimensionParamType_e
+    {
+        swDimensionParamTypeDoubleAngular,
     }
 }

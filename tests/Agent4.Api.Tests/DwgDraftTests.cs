@@ -52,6 +52,18 @@ public sealed class DwgDraftTests
         Assert.Equal(1, Count(body, "geometric-tolerances"));
         Assert.Equal(24, Count(body, "geometry"));
         Assert.All(body.GetProperty("category_files").EnumerateArray(), file => Assert.True(file.GetProperty("exists").GetBoolean()));
+
+        // The extractor reports each entity it has no reader for on stderr: far more than a pipe holds.
+        var noisy = Path.Combine(TestHost.RuntimeDir, "tests", "dwg", "noisy.dwg");
+        Directory.CreateDirectory(Path.GetDirectoryName(noisy)!);
+        File.WriteAllText(noisy, new JsonObject
+        {
+            ["type"] = "drawing",
+            ["entities"] = new JsonArray(Enumerable.Range(0, 3000).Select(i => (JsonNode?)new JsonObject { ["object_name"] = "AcDbProxyEntity", ["handle"] = (0x200 + i).ToString("X") }).ToArray())
+        }.ToJsonString());
+        var (noisyStatus, noisyBody) = await TestHost.PostAsync(Api + "/extract", new { drawing_path = noisy, use_bridge = false }).WaitAsync(TimeSpan.FromMinutes(2));
+        Assert.Equal(200, noisyStatus);
+        Assert.Equal(3000, Count(noisyBody, "unknown-entities"));
     }
 
     [Fact]
@@ -142,6 +154,8 @@ public sealed class DwgDraftTests
         Assert.Equal((3d, 4d), (circle.StartX, circle.StartY));
         Assert.Equal(4, circle.Bounds.Width);
 
+        Assert.Equal("spline", DwgLineUse.FromElement(JsonDocument.Parse("""{"object_name":"AcDbSpline","start":[0,0],"end":[8,3]}""").RootElement, "geometry", 2)!.Kind);
+
         var bare = DwgLineUse.FromElement(JsonDocument.Parse("""{"object_name":"AcDbText"}""").RootElement, "annotations", 1)!;
         Assert.False(bare.Bounds.IsValid);
         Assert.Null(bare.ToJson()["geometry"]!["bbox"]!["min_x"]);
@@ -168,6 +182,10 @@ public sealed class DwgDraftTests
         var radius = DimensionalToleranceParser.Parse("R5h9");
         Assert.Equal(10d, radius["interface_diameter_mm"]);
         Assert.Contains("fit_designation_applied_to_radius_dimension", (List<string>)radius["parse_warnings"]!);
+        var plainRadius = DimensionalToleranceParser.Parse("R5", "R5", 5, "AcDbRadialDimension");
+        Assert.Equal("none", plainRadius["fit_completeness"]);
+        Assert.Empty((List<string>)plainRadius["parse_warnings"]!);
+        Assert.False(DimensionalToleranceParser.LooksLikeTolerance("R5", "R5"));
         Assert.False(DimensionalToleranceParser.LooksLikeTolerance("", "157"));
         Assert.True(DimensionalToleranceParser.LooksLikeTolerance(@"\S+0.1^0;", ""));
     }

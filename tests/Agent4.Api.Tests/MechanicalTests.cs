@@ -80,6 +80,9 @@ public sealed class MechanicalTests
         Assert.Equal("触犯", shoulder.GetProperty("judgement").GetString());
         Assert.Contains("feature_highlights", shoulder.GetProperty("evidence_images")[0].GetProperty("file_path").GetString());
         Assert.Contains(body.GetProperty("retrieved_issues").EnumerateArray(), issue => issue.GetProperty("rule_id").GetString() == "19.1.1");
+        // The assembly package covers chapters 19 to 24: the cover's flange joint meets a chapter-20 rule.
+        Assert.Contains(body.GetProperty("final_issues").EnumerateArray(), issue => issue.GetProperty("rule_id").GetString() == "20.1.1"
+            && issue.GetProperty("location").GetString()!.EndsWith("contact_5"));
     }
 
     [Fact]
@@ -144,6 +147,27 @@ public sealed class MechanicalTests
         Assert.Contains("component_1_f2", Strings(issues[0].GetProperty("related_anchor_ids")));
         Assert.DoesNotContain("component_3_f2", Strings(issues[0].GetProperty("related_anchor_ids")));
         Assert.Equal(new[] { "contact_1" }, Strings(issues[1].GetProperty("related_anchor_ids")));
+    }
+
+    [Fact]
+    public async Task Evidence_images_of_part_1_leave_out_part_12()
+    {
+        // A unit whose image names resolve to no image is given the images that score best for it.
+        var outputDir = await CopyOfDiagnosedRun("part-12");
+        File.Copy(Path.Combine(outputDir, "part_images", "component_1.png"), Path.Combine(outputDir, "part_images", "component_12.png"));
+        var graphPath = Path.Combine(outputDir, "mechanical_semantic_graph.json");
+        var graph = JsonNode.Parse(File.ReadAllText(graphPath))!;
+        var unit = graph["local_semantic_units"]!.AsArray().Single(unit => (string?)unit!["local_id"] == "part_component_1")!;
+        unit["image_evidence_names"] = new JsonArray("零件全脸图：齿轮轴-1");
+        unit["fact_bundle"]!["image_evidence_names"] = new JsonArray("零件全脸图：齿轮轴-1");
+        File.WriteAllText(graphPath, graph.ToJsonString());
+
+        var (status, body) = await TestHost.PostAsync(Api + "/diagnose/finalize-existing", new { output_dir = outputDir });
+        Assert.Equal(200, status);
+        var issue = body.GetProperty("retrieved_issues").EnumerateArray().First(issue => issue.GetProperty("unit_key").GetString()!.StartsWith("component_1::part:"));
+        var images = issue.GetProperty("evidence_images").EnumerateArray().Select(image => image.GetProperty("file_path").GetString()!).ToList();
+        Assert.Contains(images, path => path.EndsWith("component_1.png"));
+        Assert.DoesNotContain(images, path => path.EndsWith("component_12.png"));
     }
 
     [Fact]

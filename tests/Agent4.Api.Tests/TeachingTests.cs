@@ -72,7 +72,9 @@ public sealed class TeachingTests
         Assert.Equal(200, status);
         Assert.Equal(4, body.GetProperty("highlight_targets").GetArrayLength());
         Assert.Equal("face-003", body.GetProperty("highlight_targets")[2].GetProperty("id").GetString());
+        // The gear shaft's entry, which mentions 高速齿轮轴 and comes first, is not taken for this part.
         Assert.Contains("知识库零件分类：阶梯轴类零件", body.GetProperty("knowledge_snippets").EnumerateArray().Select(s => s.GetString()));
+        Assert.Contains("BOM 关联零件：低速轴、平键", body.GetProperty("source_notes").EnumerateArray().Select(s => s.GetString()));
         Assert.Equal("", body.GetProperty("standard_part_path").GetString());
     }
 

@@ -478,10 +478,10 @@ internal sealed partial class DrawingAssemblyDiagnosticService
             }
 
             // With no overlapping region, a synthetic view is built from the issue bounds expanded
-            // by 20 on each side. Its id is derived from line_class, so issues of the same class
-            // share one such view.
+            // by 20 on each side. Its id is derived from line_class and the box's corner, so only
+            // issues of the same class at the same place share one such view.
             var expanded = issueBounds.Expanded(20);
-            return new DrawingViewRegion("issue_view_" + SanitizeViewId(JsonString(issue["line_class"])), "issue_view", "问题所在视图", new DrawingViewBounds(expanded.MinX, expanded.MinY, expanded.MaxX, expanded.MaxY));
+            return new DrawingViewRegion("issue_view_" + SanitizeViewId(FormattableString.Invariant($"{JsonString(issue["line_class"])}_{expanded.MinX:0}_{expanded.MinY:0}")), "issue_view", "问题所在视图", new DrawingViewBounds(expanded.MinX, expanded.MinY, expanded.MaxX, expanded.MaxY));
         }
 
         // An issue without readable bounds falls back to a fixed box from 0,0 to 420,297.

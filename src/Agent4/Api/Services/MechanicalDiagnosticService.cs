@@ -232,7 +232,7 @@ internal sealed partial class MechanicalDiagnosticService
         var packageFiles = new[]
         {
             ("part_knowledge", "chapter18_rule_index_v1.json", "chapter18_rule_store_v1.json", (Func<JsonElement, bool>)(rule => RuleBelongsToChapter(rule, 18))),
-            ("assembly_knowledge", "chapter19_24_rule_index_v1.json", "chapter19_24_rule_store_v1.json", (Func<JsonElement, bool>)(rule => RuleBelongsToChapter(rule, 19)))
+            ("assembly_knowledge", "chapter19_24_rule_index_v1.json", "chapter19_24_rule_store_v1.json", (Func<JsonElement, bool>)(rule => Enumerable.Range(19, 6).Any(chapter => RuleBelongsToChapter(rule, chapter))))
         };
 
         var results = new List<MechanicalRulePackage>();

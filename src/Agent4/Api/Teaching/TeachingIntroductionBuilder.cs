@@ -150,10 +150,11 @@ internal sealed class TeachingIntroductionBuilder
                 return facts;
             }
 
-            foreach (var part in parts.EnumerateArray())
+            // Entries that name the part come first, so an entry that mentions "高速齿轮轴" is taken
+            // only when no entry names the part.
+            foreach (var part in parts.EnumerateArray().OrderBy(entry => entry.GetRawText().Contains(partName, StringComparison.OrdinalIgnoreCase) ? 0 : 1))
             {
                 var text = part.GetRawText();
-                // An entry that mentions "高速齿轮轴" is accepted whatever the part name is.
                 if (!text.Contains(partName, StringComparison.OrdinalIgnoreCase)
                     && !text.Contains("高速齿轮轴", StringComparison.OrdinalIgnoreCase))
                 {

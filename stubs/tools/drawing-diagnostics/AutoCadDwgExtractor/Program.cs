@@ -3,7 +3,8 @@
 // rows of an earlier extraction — and writes what the AutoCAD extractor writes: manifest.json and
 // the category files (entities-common, geometry, annotations, dimensions, dimensional-tolerances,
 // roughness, geometric-tolerances, datums, unknown-entities), and the views of the drawing (see
-// DrawingViews). AutoCAD itself is never started.
+// DrawingViews); each entity it has no reader for is reported on stderr. AutoCAD itself is never
+// started.
 using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -36,6 +37,7 @@ try
             : DrawingRows.IsGeometry(objectName) ? "geometry"
             : DrawingRows.IsAnnotation(objectName) ? "annotations" : "unknown-entities";
         categories[category].Add(row.DeepClone());
+        if (category == "unknown-entities") Console.Error.WriteLine($"unsupported entity {objectName} (handle {(string?)row["handle"]}): kept in unknown-entities");
         if (category == "dimensions" && DimensionalToleranceParser.LooksLikeTolerance((string?)row["text_override"] ?? "", (string?)row["text"] ?? ""))
         {
             categories["dimensional-tolerances"].Add(ToleranceRow(row));
