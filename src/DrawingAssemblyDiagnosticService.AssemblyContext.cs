@@ -317,7 +317,7 @@ private DrawingOwnershipData BuildDrawingOwnershipContext(string dir)
     var samples = new List<DrawingOwnershipSample>();
     // This object is both the fallback result and the one filled in on success. On failure it
     // keeps available=false but records the path and error.
-    var empty = new JsonObject
+    var summary = new JsonObject
     {
         ["available"] = false,
         ["source_path"] = string.Empty,
@@ -327,7 +327,7 @@ private DrawingOwnershipData BuildDrawingOwnershipContext(string dir)
     };
     if (!Directory.Exists(dir))
     {
-        return new DrawingOwnershipData(empty, samples);
+        return new DrawingOwnershipData(summary, samples);
     }
 
     // Preference order: an exact "ownership-grid.jsonl" name first, then the largest file, then
@@ -342,7 +342,7 @@ private DrawingOwnershipData BuildDrawingOwnershipContext(string dir)
         .FirstOrDefault();
     if (string.IsNullOrWhiteSpace(path))
     {
-        return new DrawingOwnershipData(empty, samples);
+        return new DrawingOwnershipData(summary, samples);
     }
 
     try
@@ -394,19 +394,19 @@ private DrawingOwnershipData BuildDrawingOwnershipContext(string dir)
             .ToArray();
         // The samples list is returned even after an exception, so callers may get partial samples
         // alongside an error entry.
-        empty["available"] = samples.Count > 0;
-        empty["source_path"] = path;
-        empty["sample_count"] = samples.Count;
-        empty["component_count"] = components.Length;
-        empty["components"] = new JsonArray(components);
-        empty["binding_policy"] = "Dimension definition points are preferred over text position; nearest ownership samples identify component candidates, not exact B-rep faces.";
+        summary["available"] = samples.Count > 0;
+        summary["source_path"] = path;
+        summary["sample_count"] = samples.Count;
+        summary["component_count"] = components.Length;
+        summary["components"] = new JsonArray(components);
+        summary["binding_policy"] = "Dimension definition points are preferred over text position; nearest ownership samples identify component candidates, not exact B-rep faces.";
     }
     catch (Exception ex)
     {
-        empty["source_path"] = path;
-        empty["error"] = ex.Message;
+        summary["source_path"] = path;
+        summary["error"] = ex.Message;
     }
 
-    return new DrawingOwnershipData(empty, samples);
+    return new DrawingOwnershipData(summary, samples);
 }
 }

@@ -72,10 +72,10 @@ internal sealed partial class DrawingAssemblyDiagnosticService
         files.AddRange(Directory.EnumerateFiles(_paths.Agent4Root, "chapter6_chunks_v1.csv", SearchOption.AllDirectories)
             .Where(path => path.Replace('\\', '/').Contains("/drawing_index/", StringComparison.OrdinalIgnoreCase))
             .Take(3));
-        var md = Path.Combine(_paths.MechanicalKnowledgeIndexRoot, "mechanical_design_taboo_diagnostic_index.json");
-        if (File.Exists(md))
+        var tabooIndexPath = Path.Combine(_paths.MechanicalKnowledgeIndexRoot, "mechanical_design_taboo_diagnostic_index.json");
+        if (File.Exists(tabooIndexPath))
         {
-            files.Add(md);
+            files.Add(tabooIndexPath);
         }
 
         return files.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -261,7 +261,7 @@ internal sealed partial class DrawingAssemblyDiagnosticService
             return "";
         }
 
-        var candidates = Directory.EnumerateFiles(workDir, "*.*", SearchOption.AllDirectories)
+        var best = Directory.EnumerateFiles(workDir, "*.*", SearchOption.AllDirectories)
             .Where(IsImagePath)
             .Select(path => new
             {
@@ -272,7 +272,7 @@ internal sealed partial class DrawingAssemblyDiagnosticService
             .ThenBy(item => item.Path.Length)
             .FirstOrDefault(item => item.Score > 0);
 
-        return candidates?.Path ?? "";
+        return best?.Path ?? "";
     }
 
     private static void EnsureImageFile(string path, string name)

@@ -385,7 +385,7 @@ internal sealed partial class DrawingAssemblyDiagnosticService
                 // are still saved and returned, without evidence links.
                 WriteJson(Path.Combine(imageDir, "export-error.json"), new
                 {
-                    @ok = false,
+                    ok = false,
                     message = exception.Message,
                     dwgPath
                 });

@@ -97,7 +97,7 @@ internal sealed partial class DrawingAssemblyDiagnosticService
                 ["binding_basis"] = "nominal diameter plus dimension definition-point/component ownership; B-rep face ids and location signatures are retained for final interface identity checking",
                 ["expected_fit_intent"] = "must_be_inferred_from_bound_interface_function_and_knowledge_not_from_contact_alone",
                 ["allowed_verdicts"] = new JsonArray("correct", "incorrect", "missing", "needs_review"),
-                ["preliminary_verdict"] = bindingStatus == "matched_one_interface_group" ? "needs_review" : "needs_review"
+                ["preliminary_verdict"] = "needs_review"
             });
         }
 

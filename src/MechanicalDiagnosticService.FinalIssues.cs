@@ -13,7 +13,7 @@ internal sealed partial class MechanicalDiagnosticService
         var fileName = Path.GetFileNameWithoutExtension(path);
         var direct = Path.GetFileName(Path.GetDirectoryName(path) ?? "");
         var grandparent = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(path) ?? "") ?? "");
-        var short_ = string.IsNullOrWhiteSpace(direct) ? fileName : $"{direct}/{fileName}";
+        var shortName = string.IsNullOrWhiteSpace(direct) ? fileName : $"{direct}/{fileName}";
         var labeled = imageLabels.TryGetValue(NormalizePathKey(path), out var labels) && labels.Count > 0
             ? $"（{string.Join("；", labels.Take(3))}）"
             : "";
@@ -22,28 +22,28 @@ internal sealed partial class MechanicalDiagnosticService
         // At most three labels are appended.
         if (path.Contains("component_contexts", StringComparison.OrdinalIgnoreCase))
         {
-            return $"组件上下文截图：{short_}{labeled}";
+            return $"组件上下文截图：{shortName}{labeled}";
         }
 
         if (path.Contains("component_highlights", StringComparison.OrdinalIgnoreCase))
         {
-            return $"装配体高亮截图：{short_}{labeled}";
+            return $"装配体高亮截图：{shortName}{labeled}";
         }
 
         if (path.Replace('\\', '/').Contains("functional_group_evidence/", StringComparison.OrdinalIgnoreCase)
             && path.Replace('\\', '/').Contains("/all_face_highlights/", StringComparison.OrdinalIgnoreCase))
         {
-            return $"功能组拆分后零件全脸高亮图：{grandparent}/{short_}{labeled}";
+            return $"功能组拆分后零件全脸高亮图：{grandparent}/{shortName}{labeled}";
         }
 
         if (path.Contains("functional_group_evidence", StringComparison.OrdinalIgnoreCase))
         {
-            return $"功能组接触配合证据图：{grandparent}/{short_}{labeled}";
+            return $"功能组接触配合证据图：{grandparent}/{shortName}{labeled}";
         }
 
         if (path.Contains("part_images", StringComparison.OrdinalIgnoreCase))
         {
-            return $"零件图截图：{short_}{labeled}";
+            return $"零件图截图：{shortName}{labeled}";
         }
 
         // "iso" also matches any file name containing those letters, and these two fallback names
@@ -51,10 +51,10 @@ internal sealed partial class MechanicalDiagnosticService
         if (fileName.Contains("isometric", StringComparison.OrdinalIgnoreCase)
             || fileName.Contains("iso", StringComparison.OrdinalIgnoreCase))
         {
-            return $"等轴测截图：{grandparent}/{short_}";
+            return $"等轴测截图：{grandparent}/{shortName}";
         }
 
-        return $"模型截图：{grandparent}/{short_}";
+        return $"模型截图：{grandparent}/{shortName}";
     }
 
     private static string ContentTypeForImage(string path)

@@ -282,15 +282,14 @@ internal sealed class SolidWorksConnectionService
                 var app = runningApp as SolidWorks.Interop.sldworks.SldWorks;
                 // Late binding on runningApp is the fallback when the object does not cast to the
                 // typed SldWorks interface.
-                var maybeDoc = app?.IActiveDoc2 ?? InvokeCom(runningApp, "ActiveDoc") as SolidWorks.Interop.sldworks.ModelDoc2;
-                if (maybeDoc == null)
+                var doc = app?.IActiveDoc2 ?? InvokeCom(runningApp, "ActiveDoc") as SolidWorks.Interop.sldworks.ModelDoc2;
+                if (doc == null)
                 {
                     result = new SolidWorksDocumentStatus(true, false, 0, "none", "", "SolidWorks 已连接，但当前没有打开任何文档。", false, "", "", 0, "", "", new List<SelectedObjectInfo>(), new List<SketchCircleInfo>(), new List<SketchDimensionInfo>());
                     Marshal.ReleaseComObject(runningApp);
                     return;
                 }
 
-                var doc = maybeDoc;
                 var typeCode = doc.GetType();
                 var title = doc.GetTitle() ?? "";
                 var activeSketch = ReadActiveSketchStatus(doc);
